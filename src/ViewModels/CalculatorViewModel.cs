@@ -57,7 +57,7 @@ namespace FiyatPano.ViewModels
             }
         }
 
-        private string connString = "Data Source=203.0.113.10,13000;Initial Catalog=28ALTIN;user id=app_user;Password=<password>;TrustServerCertificate=True;";
+        private string connString = Environment.GetEnvironmentVariable("FIYATPANO_DB") ?? "Data Source=203.0.113.10,13000;Initial Catalog=28ALTIN;user id=app_user;Password=<password>;TrustServerCertificate=True;";
 
         public CalculatorViewModel()
         {

@@ -55,7 +55,7 @@ namespace FiyatPano.ViewModels
             set => SetProperty(ref _isRefreshing, value);
         }
 
-        private string connString = "Data Source=203.0.113.10,13000;Initial Catalog=28ALTIN;user id=app_user;Password=<password>;TrustServerCertificate=True;";
+        private string connString = Environment.GetEnvironmentVariable("FIYATPANO_DB") ?? "Data Source=203.0.113.10,13000;Initial Catalog=28ALTIN;user id=app_user;Password=<password>;TrustServerCertificate=True;";
 
         public PriceBoardViewModel()
         {

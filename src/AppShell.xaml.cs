@@ -1,0 +1,10 @@
+namespace FiyatPano
+{
+    public partial class AppShell : Shell
+    {
+        public AppShell()
+        {
+            InitializeComponent();
+        }
+    }
+}

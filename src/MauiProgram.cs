@@ -1,0 +1,15 @@
+using Microsoft.Maui.Hosting;
+
+namespace FiyatPano
+{
+    public static class MauiProgram
+    {
+        public static MauiApp CreateMauiApp()
+        {
+            var builder = MauiApp.CreateBuilder();
+            builder.UseMauiApp<App>();
+
+            return builder.Build();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace FiyatPano.Views
+{
+    public partial class CalculatorPage : ContentPage
+    {
+        public CalculatorPage()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace FiyatPano.Views
+{
+    public partial class HistoryPage : ContentPage
+    {
+        public HistoryPage()
+        {
+            InitializeComponent();
+        }
+    }
+}
