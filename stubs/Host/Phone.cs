@@ -79,11 +79,11 @@ namespace FiyatPano.Host
             var tabs = Shell.CurrentItem.Items.Select((s, i) => i == Tab ? $"[{i + 1} {s.Title}]" : $"{i + 1} {s.Title}");
             text.AppendLine("Tabs: " + string.Join("  ", tabs));
             text.AppendLine($"== {page.Title} (background {page.BackgroundColor?.ToArgbHex()})");
-            Print(page, text, "");
+            Print(page, text);
             return text.ToString();
         });
 
-        void Print(Element element, StringBuilder text, string indent)
+        void Print(Element element, StringBuilder text)
         {
             if (element is VisualElement { IsVisible: false }) return;
             var line = element switch
@@ -100,7 +100,7 @@ namespace FiyatPano.Host
                 ActivityIndicator indicator when indicator.IsRunning => "(loading)",
                 _ => null
             };
-            if (!string.IsNullOrEmpty(line)) text.AppendLine(indent + line);
+            if (!string.IsNullOrEmpty(line)) text.AppendLine(line);
 
             if (element is ItemsView list)
             {
@@ -108,12 +108,14 @@ namespace FiyatPano.Host
                 {
                     var view = (Element)list.ItemTemplate.CreateContent();
                     view.BindingContext = item;
-                    Print(view, text, indent + "  - ");
+                    var itemText = new StringBuilder();
+                    Print(view, itemText);
+                    text.AppendLine("  - " + itemText.ToString().TrimEnd().ReplaceLineEndings(" | "));
                 }
                 return;
             }
             foreach (var child in ((IVisualTreeElement)element).GetVisualChildren())
-                Print((Element)child, text, indent);
+                Print((Element)child, text);
         }
 
         string Control(Element element, string text)
