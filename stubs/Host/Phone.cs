@@ -29,8 +29,8 @@ namespace FiyatPano.Host
         {
             this.preferencesFile = preferencesFile;
             if (File.Exists(preferencesFile))
-                foreach (var line in File.ReadAllLines(preferencesFile))
-                    preferences[line.Split('=')[0]] = line.Split('=', 2)[1];
+                foreach (var pair in File.ReadAllLines(preferencesFile).Select(line => line.Split('=', 2)))
+                    preferences[pair[0]] = pair[1];
 
             uiThread = new Thread(() =>
             {
