@@ -17,7 +17,7 @@ namespace FiyatPano.Models
         public decimal YesterdaySellPrice { get; set; }
         public string YesterdayDateTime { get; set; }
         public string YesterdayBuyDisplay => YesterdayBuyPrice <= 0 ? "" : YesterdayBuyPrice.ToString("N2");
-        public string YesterdaySellDisplay => YesterdaySellPrice.ToString("N2");
+        public string YesterdaySellDisplay => YesterdaySellPrice <= 0 ? "" : YesterdaySellPrice.ToString("N2");
 
         public bool IsHasGold { get; set; }
         public bool IsNotHasGold => !IsHasGold;
